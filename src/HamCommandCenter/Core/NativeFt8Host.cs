@@ -270,7 +270,7 @@ public sealed class NativeFt8Host : IDisposable
 
     public string EnableTx()
     {
-        string result = _seq.TryEnableTx();
+        string result = _seq.TryEnableTx(true);
         RefreshTxArm();
         Changed?.Invoke();
         return result;

@@ -204,6 +204,13 @@ public static class DigiAlerts
 
         public ILogBook Book { get; set; } = new NullLogBook();
 
+        /// <summary>The book to ask and the clock in ms; null keeps the default tick count.</summary>
+        public Memory(ILogBook book, Func<long> now)
+        {
+            Book = book ?? Book;
+            _now = now ?? _now;
+        }
+
         public Lookup Look(string call, string band, string mode, string grid)
         {
             string key = call + "|" + band + "|" + mode + "|" + grid;

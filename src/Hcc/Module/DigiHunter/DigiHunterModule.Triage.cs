@@ -19,13 +19,13 @@ public sealed partial class DigiHunterModule
 
     protected override Task<ModuleReply> OnBandAsync(JsonElement msg, CancellationToken ct)
     {
-        return QsyBandAsync(Host(), Text(msg, "band"), Text(msg, "mode"));
+        return QsyBandAsync(Host(), Str(msg, "band"), Str(msg, "mode"));
     }
 
     protected override Task<ModuleReply> OnModeAsync(JsonElement msg, CancellationToken ct)
     {
-        return DigiBands.TryMode(Text(msg, "mode"), out _)
-            ? SetModeAsync(Host(), Text(msg, "mode"), Text(msg, "band"))
+        return DigiBands.TryMode(Str(msg, "mode"), out _)
+            ? SetModeAsync(Host(), Str(msg, "mode"), Str(msg, "band"))
             : base.OnModeAsync(msg, ct);
     }
 
