@@ -37,14 +37,15 @@ public sealed class WavAudioBus : IAudioBus, IDisposable
     /// <summary>Queues a 12 kHz mono 16-bit WAV file (jt9/ft8sim style) for the next free period.</summary>
     public void Play(string wavPath) => Play(ReadWav(wavPath));
 
-    /// <summary>Queues 12 kHz audio from the next period boundary after what is already queued;
-    /// a recording of 7.5 s or less is an FT4 period, longer ones whole 15 s periods.</summary>
-    public DateTimeOffset Play(short[] pcm12k)
+    /// <summary>Queues 12 kHz audio from the next period boundary after what is already queued
+    /// (and not before notBefore); a recording of 7.5 s or less is an FT4 period, longer ones whole
+    /// 15 s periods.</summary>
+    public DateTimeOffset Play(short[] pcm12k, DateTimeOffset notBefore = default)
     {
         long slotMs = pcm12k.Length <= Rate * 15 / 2 ? 7500 : (pcm12k.Length * 1000L / Rate + 14999) / 15000 * 15000;
         lock (_gate)
         {
-            var after = DateTimeOffset.UtcNow.AddMilliseconds(100);
+            var after = Max(notBefore, DateTimeOffset.UtcNow.AddMilliseconds(100));
             foreach (var s in _scheduled)
                 after = Max(after, s.Start.AddMilliseconds(Math.Max(slotMs, s.Pcm.Length * 1000L / Rate)));
             long ms = after.ToUnixTimeMilliseconds();

@@ -8,6 +8,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <sys/wait.h>
 #include <unistd.h>
 
@@ -185,11 +186,17 @@ int hcc_jt9(char *const *mode_args, char *const *files, int nfiles, hcc_line *ou
 {
     char tmp[512];
     if (hcc_tempdir(tmp, sizeof tmp) != 0) return 0;
+    /* jt9 keeps its FFT plans (wisdom) in the data folder, which is kept between runs to save
+     * the planning on every decode. */
+    char data[512];
+    const char *root = getenv("TMPDIR");
+    snprintf(data, sizeof data, "%s/hcc_ft8.jt9", root && *root ? root : "/tmp");
+    mkdir(data, 0700);
     char *argv[64];
     int a = 0;
     argv[a++] = "jt9";
     for (; *mode_args && a < 40; mode_args++) argv[a++] = *mode_args;
-    argv[a++] = "-a"; argv[a++] = tmp; argv[a++] = "-t"; argv[a++] = tmp;
+    argv[a++] = "-a"; argv[a++] = data; argv[a++] = "-t"; argv[a++] = tmp;
     for (int i = 0; i < nfiles && a < 63; i++) argv[a++] = files[i];
     argv[a] = NULL;
     char *text = run(argv, tmp);
