@@ -175,6 +175,7 @@ public sealed class AfFeed : IAfFeed
     public AfFeed(WavAudioBus bus) => bus.Played += OnPlayed;
 
     public bool Available => true;
+    public bool Requested { get { lock (_gate) return _users > 0; } }
     public int Bins => 64;
     public int HighHz => 3000;
     public AfLine Latest { get { lock (_gate) return _lines.Count > 0 ? _lines[^1] : null; } }

@@ -123,4 +123,116 @@ public class EngineTests
             Assert.Contains(ptt.Changes, c => !c.On && c.At > Noon.AddSeconds(12.6) && c.At < Noon.AddSeconds(13));
         }
     }
+
+    static Ft8Sequencer Seq(Action<Ft8SequencerOptions> set = null)
+    {
+        var o = new Ft8SequencerOptions { MyCall = "K1ABC", MyGrid = "FN42" };
+        set?.Invoke(o);
+        return new Ft8Sequencer(o);
+    }
+
+    static DecodeTick Tick(string message, int snr = -7, int df = 1000, uint timeMs = 15000)
+        => new() { Message = message, Snr = snr, DfHz = df, TimeMs = timeMs };
+
+    [Fact]
+    public void RetriesAndTheWatchdogHaltTx()
+    {
+        var seq = Seq(o => o.MaxRetries = 2);
+        seq.Work("W9XYZ", -5);
+        Assert.True(seq.OnSlotStart(Ft8PeriodKind.Even).TransmitThisSlot);
+        Assert.True(seq.OnSlotStart(Ft8PeriodKind.Even).TransmitThisSlot);
+        Assert.True(seq.OnSlotStart(Ft8PeriodKind.Even).HaltTx);
+        Assert.Equal("retries", seq.HaltReason);
+
+        seq = Seq(o => o.WatchdogMinutes = 1);
+        seq.StartCq();
+        for (int i = 0; i < 4; i++) Assert.False(seq.OnSlotStart(i % 2 == 0 ? Ft8PeriodKind.Even : Ft8PeriodKind.Odd).HaltTx);
+        Assert.Equal(Ft8Sequencer.WatchdogHalt, seq.OnSlotStart(Ft8PeriodKind.Even).Reason);
+        Assert.False(seq.TxEnabled);
+    }
+
+    [Fact]
+    public void AnswerAllArmsACallerWhileTxIsOffButNotAfterTheWatchdog()
+    {
+        var seq = Seq();
+        Assert.False(seq.OnDecode(Tick("K1ABC W9XYZ EN37"), Ft8PeriodKind.Odd).ArmTx);
+        seq.AnswerAll = true;
+        Assert.True(seq.OnDecode(Tick("K1ABC W9XYZ EN37"), Ft8PeriodKind.Odd).ArmTx);
+        Assert.Equal(("W9XYZ K1ABC -07", Ft8PeriodKind.Even), (seq.CurrentMessage, seq.TxPeriod));
+        seq.HaltTx(Ft8Sequencer.WatchdogHalt);
+        Assert.False(seq.OnDecode(Tick("K1ABC N0XX EM10"), Ft8PeriodKind.Odd).ArmTx);
+    }
+
+    [Fact]
+    public void CallPickSkipTx1AndHoldTxShapeTheReply()
+    {
+        var seq = Seq(o => o.CallPick = Ft8CallPick.Best);
+        seq.StartCq();
+        Assert.Equal("call-best", seq.OnDecode(Tick("K1ABC W9XYZ EN37", -15), Ft8PeriodKind.Odd).Reason);
+        seq.OnDecode(Tick("K1ABC N0XX EM10", 3), Ft8PeriodKind.Odd);
+        Assert.Equal("N0XX K1ABC +03", seq.OnSlotStart(Ft8PeriodKind.Even).Message);
+
+        seq = Seq(o => { o.SkipTx1 = false; o.HoldTx = true; });
+        Assert.Equal("", seq.Reply(Tick("CQ W9XYZ EN37", df: 800)));
+        Assert.Equal(("W9XYZ K1ABC FN42", 1500, Ft8PeriodKind.Even), (seq.CurrentMessage, seq.TxAudioHz, seq.TxPeriod));
+        seq.HoldTx = false;
+        seq.Reply(Tick("CQ W9XYZ EN37", df: 800, timeMs: 30000));
+        Assert.Equal((800, Ft8PeriodKind.Odd), (seq.TxAudioHz, seq.TxPeriod));
+    }
+
+    [Fact]
+    public void FoxSendsTheCompoundToTheNextHoundAndHoundsNeedAFox()
+    {
+        var fox = Seq(o => o.OpMode = Ft8OpMode.Fox);
+        fox.StartCq();
+        fox.OnDecode(Tick("K1ABC W9XYZ EN37"), Ft8PeriodKind.Odd);
+        fox.OnDecode(Tick("K1ABC W9XYZ R-10"), Ft8PeriodKind.Odd);
+        fox.OnDecode(Tick("K1ABC N0XX EM10", -12), Ft8PeriodKind.Odd);
+        Assert.Equal(("W9XYZ RR73; N0XX -12", Ft8PeriodKind.Even), (fox.CurrentMessage, fox.TxPeriod));
+        Assert.False(fox.WouldTransmit(Ft8PeriodKind.Odd));
+
+        var hound = Seq(o => o.OpMode = Ft8OpMode.SuperHound);
+        Assert.Equal("no-fox", hound.TryEnableTx(true));
+        hound.NoteFoxHeard();
+        hound.SetDx("KH1ABC");
+        Assert.Equal(("", 1350, Ft8PeriodKind.Odd), (hound.TryEnableTx(true), hound.TxAudioHz, hound.TxPeriod));
+    }
+
+    [Fact]
+    public async Task Q65ThroughTheHostDecodesAPeriodAndTransmitsItsWaveform()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "q65-test-" + Guid.NewGuid().ToString("N"));
+        using var bus = new HamCommandCenter.Modules.WavAudioBus(data);
+        var sent = new TaskCompletionSource<string>();
+        // A transmission joined late is cut short; the whole waveform is wanted.
+        bus.Transmitted += p => { if (HamCommandCenter.Modules.WavAudioBus.ReadWav(p).Length >= 85 * 1800) sent.TrySetResult(p); };
+        var heard = new TaskCompletionSource<DecodeTick>();
+        using var host = new NativeFt8Host(new Ft8SequencerOptions { MyCall = "K1ABC", MyGrid = "FN42" }, new List<DecodeTick>(),
+            new Hcc.Module.DigiHunter.BusAudioIo(bus, "q65"));
+        host.DecodeReady += t => heard.TrySetResult(t);
+        host.SetMode("Q65-15A");
+        host.SetRxHz(1000);
+        host.SetQ65Tolerance(50, 5);
+        host.SetQ65Average(true);
+        var slot = Ft8SlotClock.SlotStart(DateTimeOffset.UtcNow, 15000).AddSeconds(15);
+        if (Ft8SlotClock.PeriodOf(slot, 15000) == Ft8PeriodKind.Even) slot = slot.AddSeconds(15);
+        bus.Play(NativeStandInTests.Slot(Ft8Waveform.TrySynthesize("CQ W9XYZ EN37", 1000, "Q65-15A")!, 180000, -8), slot);
+        host.Start();
+        host.StartCq();
+
+        Assert.Equal(("Q65-15A", 15u), (host.Mode, host.ToRadioStatus(14_074_000, "USB").TrPeriod));
+        var tick = await heard.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Equal(("CQ W9XYZ EN37", "W9XYZ"), (tick.Message, tick.DxCall));
+        var dsp = new HccFt8Dsp();
+        DigiModes.Q65.ApplyDecoder(dsp, DigiModes.Resolve("Q65-15A").Spec);
+        dsp.SetQ65Decode(1500, 50, -1);
+        // Heard over the air, in noise: jt9 finds no Q65 sync on a noiseless signal.
+        var tx = NativeStandInTests.Slot(HamCommandCenter.Modules.WavAudioBus.ReadWav(await sent.Task.WaitAsync(TimeSpan.FromSeconds(60))), 180000, -8);
+        Assert.Equal("CQ DX K1ABC FN42", Assert.Single(dsp.DecodeSlot(tx)).Message);
+        host.ClearQ65Average();
+        Assert.True(host.Q65AverageOn);
+        host.Dispose();
+        bus.Dispose();
+        Directory.Delete(data, true);
+    }
 }

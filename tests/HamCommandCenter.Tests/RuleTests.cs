@@ -94,8 +94,8 @@ public class RuleTests
         var (q65, spec) = DigiModes.Resolve("Q65-120C");
         Assert.Equal(("Q65", "Q65-120C", 120000, new Q65Mode(120, 'C')), (q65.Family, spec.Name, spec.SlotMillis, spec.Q65!.Value));
         Assert.Equal(new Q65Mode(60, 'A'), Q65Mode.Parse("Q65-45Z"));
-        Assert.Equal(spec.SlotSamples, spec.DecodeMinSamples);
-        Assert.Equal(new DateTimeOffset(2026, 12, 13, 12, 2, 0, TimeSpan.Zero),
+        Assert.Equal(6000 + 85 * 16000, spec.DecodeMinSamples);
+        Assert.Equal(new DateTimeOffset(2026, 12, 13, 12, 4, 0, TimeSpan.Zero),
             Ft8SlotClock.DeepDecodeUtc(new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero), 120000, "Q65-120C"));
     }
 

@@ -11,7 +11,8 @@ public sealed record DigiModeSpec
     /// <summary>A whole slot at 12 kHz.</summary>
     public int SlotSamples { get; init; } = 180000;
 
-    /// <summary>A full decode waits for at least this many samples (FT8: 12.6 s).</summary>
+    /// <summary>A full decode waits for at least this many samples (FT8: 12.6 s; Q65: the
+    /// waveform after its 0.5 s start).</summary>
     public int DecodeMinSamples { get; init; } = 151200;
     public uint TrPeriodSeconds { get; init; } = 15;
 
@@ -72,7 +73,7 @@ public sealed class Q65DigiMode : IDigiMode
         return new DigiModeSpec
         {
             Name = q.Name, SlotMillis = q.PeriodSeconds * 1000, SlotSamples = samples,
-            DecodeMinSamples = samples, TrPeriodSeconds = (uint)q.PeriodSeconds, Q65 = q
+            DecodeMinSamples = Math.Min(samples, 6000 + q.WaveSamples), TrPeriodSeconds = (uint)q.PeriodSeconds, Q65 = q
         };
     }
 

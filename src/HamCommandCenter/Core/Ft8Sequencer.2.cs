@@ -469,6 +469,8 @@ namespace HamCommandCenter.Core
         {
             lock (_gate)
             {
+                // Like the arm itself, no call leaves Tx as it is (a cleared DX must not re-enable it).
+                if ((dxCall ?? "").Trim().Length < 3) return;
                 ArmWorkLocked(dxCall, snr, dxGrid, fromCq, _opt.SkipTx1 ? 2 : 1);
                 ApplyWorkRoleLocked();
                 _txEnabled = _opt.OpMode != Ft8OpMode.SuperHound || _foxHeard;

@@ -46,14 +46,14 @@ public static class Ft8SlotClock
     public static Ft8PeriodKind Opposite(Ft8PeriodKind period)
         => period == Ft8PeriodKind.Even ? Ft8PeriodKind.Odd : Ft8PeriodKind.Even;
 
-    /// <summary>When a non-FT8 full pass is due: FT4 once its decode minimum is in; Q65 at the
-    /// slot's end, which the decode minimum of a whole slot keeps for the after-slot pass.</summary>
+    /// <summary>When a non-FT8 full pass is due: FT4 once its decode minimum is in; Q65 never
+    /// inside its own slot, so that only the engine's after-slot Q65 pass runs.</summary>
     public static DateTimeOffset DeepDecodeUtc(DateTimeOffset start, int slotMs, string mode)
     {
         var spec = DigiModes.Resolve(mode).Spec;
         return spec.Q65 is null
             ? start.AddMilliseconds(Math.Min(slotMs, spec.DecodeMinSamples / 12))
-            : start.AddMilliseconds(slotMs);
+            : start.AddMilliseconds(2L * slotMs);
     }
 
     /// <summary>Time left until the next FT8 15 s boundary.</summary>
