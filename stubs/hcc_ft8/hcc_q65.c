@@ -69,8 +69,9 @@ int hcc_q65_decode_avg(const int16_t *pcm, int n, int rate, int period, char let
         memmove(avg->files[0], avg->files[1], sizeof avg->files[0] * (AVG_MAX - 1));
         avg->count--;
     }
-    char *wav = avg->files[avg->count];
-    snprintf(wav, sizeof avg->files[0], "%s/000000_%04d.wav", avg->dir, avg->seq++ % 10000);
+    char *wav = avg->files[avg->count], name[sizeof avg->files[0]];
+    snprintf(name, sizeof name, "%s/000000_%04d.wav", avg->dir, avg->seq++ % 10000);
+    memcpy(wav, name, sizeof name);
     if (hcc_write_wav(wav, pcm, n, rate, rate * period) != 0) { if (avg == &own) hcc_rmdir(own.dir); return 0; }
     avg->count++;
     char p[8], sub[2] = { letter, 0 }, lo[16], hi[16], f[16], ft[16];

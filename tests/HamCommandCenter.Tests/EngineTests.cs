@@ -97,7 +97,7 @@ public class EngineTests
     }
 
     [Fact]
-    public void SlotEngineKeysTheArmedBurstInItsPeriodAndHandsOnTheFullSlot()
+    public async Task SlotEngineKeysTheArmedBurstInItsPeriodAndHandsOnTheFullSlot()
     {
         var clock = new TestClock(Noon.AddSeconds(-1));
         var audio = new TestAudio();
@@ -110,10 +110,10 @@ public class EngineTests
         engine.ArmTransmit(p => p == Ft8PeriodKind.Even, new short[Ft8Frames.WaveformSamples]);
 
         engine.Start();
-        Assert.True(full.Task.Wait(TimeSpan.FromSeconds(20)) && done.Task.IsCompleted);
+        var capture = await full.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.True(done.Task.IsCompleted);
         engine.Stop();
 
-        var capture = full.Task.Result;
         Assert.Equal((Ft8PeriodKind.Even, 192000), (capture.Period, capture.Samples));
         Assert.Equal(Ft8Frames.WaveformSamples, audio.Written);
         lock (ptt.Changes)
