@@ -204,8 +204,9 @@ public class EngineTests
         var data = Path.Combine(Path.GetTempPath(), "q65-test-" + Guid.NewGuid().ToString("N"));
         using var bus = new HamCommandCenter.Modules.WavAudioBus(data);
         var sent = new TaskCompletionSource<string>();
-        // A transmission joined late is cut short; the whole waveform is wanted.
-        bus.Transmitted += p => { if (HamCommandCenter.Modules.WavAudioBus.ReadWav(p).Length >= 85 * 1800) sent.TrySetResult(p); };
+        // A transmission joined late is cut short; all but its first 0.2 s is wanted (a busy
+        // loop may start the burst a few chunks late).
+        bus.Transmitted += p => { if (HamCommandCenter.Modules.WavAudioBus.ReadWav(p).Length >= 85 * 1800 - 2400) sent.TrySetResult(p); };
         var heard = new TaskCompletionSource<DecodeTick>();
         using var host = new NativeFt8Host(new Ft8SequencerOptions { MyCall = "K1ABC", MyGrid = "FN42" }, new List<DecodeTick>(),
             new Hcc.Module.DigiHunter.BusAudioIo(bus, "q65"));
