@@ -196,6 +196,12 @@ public class EngineTests
         hound.NoteFoxHeard();
         hound.SetDx("KH1ABC");
         Assert.Equal(("", 1350, Ft8PeriodKind.Odd), (hound.TryEnableTx(true), hound.TxAudioHz, hound.TxPeriod));
+
+        hound = Seq(o => { o.OpMode = Ft8OpMode.Hound; o.MyCall = "G4XYZ"; o.MyGrid = "IO91"; });
+        hound.SetDx("JA1QRZ");
+        hound.TryEnableTx(true);
+        Assert.Equal("fox-assign", hound.OnDecode(Tick("K1ABC RR73; G4XYZ <JA1QRZ> -12", -8), Ft8PeriodKind.Even).Reason);
+        Assert.Equal(("JA1QRZ G4XYZ R-08", "-12"), (hound.CurrentMessage, hound.ReportRcvd));
     }
 
     [Fact]

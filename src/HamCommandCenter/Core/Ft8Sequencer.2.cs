@@ -540,7 +540,7 @@ namespace HamCommandCenter.Core
                 // Quiet listen still traces decodes aimed at us, but returns before any path that
                 // could arm.
                 if (_quietListen) return Snapshot(false, false, "listen");
-                if (Ft8Expedition.TryParseFoxCompound(msg, out var foxA, out var foxB, out _))
+                if (Ft8Expedition.TryParseFoxCompound(msg, out var foxA, out var foxB, out var foxReport))
                 {
                     // The Fox compound message names us first: Fox's RR73 to us, so the Fox
                     // exchange is finished. A halt is needed only if something is armed.
@@ -548,7 +548,7 @@ namespace HamCommandCenter.Core
                     if (IsMe(foxB))
                     {
                         if (!MayArmFromListenLocked()) return Snapshot(false, false, "listen");
-                        return HandleFoxAssignLocked(tick, heardOn, foxA.Length >= 3 ? foxA : foxB);
+                        return HandleFoxAssignLocked(tick, heardOn, Ft8Console.LooksLikeCall(tick.DxCall) ? tick.DxCall : _dx, foxReport);
                     }
                 }
                 if (Ft8Console.TryCloseQso(msg, _opt.MyCall, out var dxCall, out var kind))
@@ -864,12 +864,12 @@ namespace HamCommandCenter.Core
                 };
         }
 
-        private Ft8TxPlan HandleFoxAssignLocked(DecodeTick tick, Ft8PeriodKind heardOn, string dx)
+        private Ft8TxPlan HandleFoxAssignLocked(DecodeTick tick, Ft8PeriodKind heardOn, string dx, int report)
         {
             if (Ft8Expedition.IsHoundRole(_opt.OpMode))
             {
                 _foxHeard = true;
-                if (dx.Length >= 3 && !IsMe(dx)) ArmWorkLocked(dx, SnrOf(tick), _dxGrid, true, _opt.SkipTx1 ? 2 : 1, "fox");
+                if (dx.Length >= 3 && !IsMe(dx)) { ArmWorkLocked(dx, SnrOf(tick), _dxGrid, true, 3, "fox"); _rptRcvd = Ft8Console.FormatSnr(report); }
                 ApplyWorkRoleLocked();
                 var qsy = ApplyFoxQsyLocked(tick);
                 _txEnabled = _opt.OpMode != Ft8OpMode.SuperHound || _foxHeard;
