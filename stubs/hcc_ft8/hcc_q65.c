@@ -8,7 +8,9 @@
 
 #define AVG_MAX 8
 
-/* Averaging keeps the earlier periods' WAV files; one jt9 run decodes them together. */
+/* Averaging keeps the earlier periods' WAV files, named hhmmss by start times two periods apart
+ * (one T/R sequence); one jt9 run with the averaging bit (16) in its depth reads them in turn and
+ * averages the periods of that sequence. */
 typedef struct { char dir[512]; int count; int seq; char files[AVG_MAX][600]; } hcc_q65_avg;
 
 static int symbol_samples(int period)
@@ -70,7 +72,8 @@ int hcc_q65_decode_avg(const int16_t *pcm, int n, int rate, int period, char let
         avg->count--;
     }
     char *wav = avg->files[avg->count], name[sizeof avg->files[0]];
-    snprintf(name, sizeof name, "%s/000000_%04d.wav", avg->dir, avg->seq++ % 10000);
+    long t = (long)avg->seq++ * 2 * period % 86400;
+    snprintf(name, sizeof name, "%s/%02ld%02ld%02ld.wav", avg->dir, t / 3600, t / 60 % 60, t % 60);
     memcpy(wav, name, sizeof name);
     if (hcc_write_wav(wav, pcm, n, rate, rate * period) != 0) { if (avg == &own) hcc_rmdir(own.dir); return 0; }
     avg->count++;
@@ -82,7 +85,7 @@ int hcc_q65_decode_avg(const int16_t *pcm, int n, int rate, int period, char let
     snprintf(ft, sizeof ft, "%d", ftol);
     char *args[24];
     int a = 0;
-    args[a++] = "-3"; args[a++] = "-p"; args[a++] = p; args[a++] = "-b"; args[a++] = sub; args[a++] = "-d"; args[a++] = "3";
+    args[a++] = "-3"; args[a++] = "-p"; args[a++] = p; args[a++] = "-b"; args[a++] = sub; args[a++] = "-d"; args[a++] = handle ? "19" : "3";
     args[a++] = "-L"; args[a++] = lo; args[a++] = "-H"; args[a++] = hi;
     if (rx_hz > 0 && ftol > 0) { args[a++] = "-f"; args[a++] = f; args[a++] = "-F"; args[a++] = ft; }
     if (my_call && strlen(my_call) >= 3) { args[a++] = "-c"; args[a++] = (char *)my_call; }

@@ -46,6 +46,24 @@ public class NativeStandInTests
     }
 
     [Fact]
+    public void Q65AveragingDecodesPeriodsTooWeakAlone()
+    {
+        var wave = Ft8Waveform.TrySynthesize("K1ABC JA1QRZ PM95", 1000, "Q65-15A");
+        var periods = new[] { Slot(wave, 180000, -24, 1), Slot(wave, 180000, -24, 2) };
+        var dsp = new HccFt8Dsp();
+        DigiModes.Q65.ApplyDecoder(dsp, DigiModes.Resolve("Q65-15A").Spec);
+        dsp.SetQ65Decode(1000, 50, -1);
+        Assert.All(periods, p => Assert.Empty(dsp.DecodeSlot(p)));
+
+        dsp.SetQ65Average(true);
+        Assert.Empty(dsp.DecodeSlot(periods[0]));
+        Assert.Equal("K1ABC JA1QRZ PM95", Assert.Single(dsp.DecodeSlot(periods[1])).Message);
+        // A cleared average starts over: the second period alone is too weak again.
+        dsp.ClearQ65Average();
+        Assert.Empty(dsp.DecodeSlot(periods[1]));
+    }
+
+    [Fact]
     public void MessageTheToolCannotPackGivesNoWaveform()
     {
         Assert.Null(Ft8Waveform.TrySynthesize("THIS IS WAY TOO LONG FOR FT8", 1500));
