@@ -228,7 +228,8 @@ public class EngineTests
         host.StartCq();
 
         Assert.Equal(("Q65-15A", 15u), (host.Mode, host.ToRadioStatus(14_074_000, "USB").TrPeriod));
-        var tick = await heard.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        // Up to 30 s to the played period, its 15 s, then jt9's averaging pass (about 16 s here).
+        var tick = await heard.Task.WaitAsync(TimeSpan.FromSeconds(120));
         Assert.Equal(("CQ W9XYZ EN37", "W9XYZ"), (tick.Message, tick.DxCall));
         var dsp = new HccFt8Dsp();
         DigiModes.Q65.ApplyDecoder(dsp, DigiModes.Resolve("Q65-15A").Spec);
