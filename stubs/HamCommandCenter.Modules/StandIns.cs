@@ -211,14 +211,15 @@ public sealed class AdifLogBook : ILogBook
     public LogNeed Needed(string call, string band, string mode, string grid)
     {
         var entity = _geo.Dxcc(call);
-        var same = Records().Where(r => entity.Found ? _geo.Dxcc(r["CALL"]).Entity == entity.Entity : Is(r, "CALL", call)).ToList();
+        var records = Records();
+        var same = records.Where(r => entity.Found ? _geo.Dxcc(r["CALL"]).Entity == entity.Entity : Is(r, "CALL", call)).ToList();
         return new LogNeed
         {
             Ready = true, Entity = entity.Entity,
             NewEntity = same.Count == 0,
             NewBand = band is not null && !same.Any(r => Is(r, "BAND", band)),
             NewSlot = band is not null && mode is not null && !same.Any(r => Is(r, "BAND", band) && Is(r, "MODE", mode)),
-            NewGrid = grid is not null && !Records().Any(r => r.TryGetValue("GRIDSQUARE", out var g) && g.StartsWith(grid, StringComparison.OrdinalIgnoreCase)),
+            NewGrid = grid is not null && !records.Any(r => r.TryGetValue("GRIDSQUARE", out var g) && g.StartsWith(grid, StringComparison.OrdinalIgnoreCase)),
             Continent = entity.Continent, CqZone = entity.CqZone
         };
     }
