@@ -86,8 +86,9 @@ int hcc_ft8_decode_pcm(const int16_t *pcm, int n, int rate, hcc_ft8_hit *hits, i
 }
 
 /* The SuperFox signature check is not in wsjtx: native verification is unavailable. */
-int hcc_sf_verify(const uint8_t *payload, int payload_len, const uint8_t *sig, int sig_len, uint8_t *fox, int fox_len)
+int hcc_sf_verify(const uint8_t *payload, int payload_len, const uint8_t *sig, int sig_len,
+    const uint8_t *key, int key_len, uint8_t *fox, int fox_len)
 {
-    (void)payload; (void)payload_len; (void)sig; (void)sig_len; (void)fox; (void)fox_len;
+    (void)payload; (void)payload_len; (void)sig; (void)sig_len; (void)key; (void)key_len; (void)fox; (void)fox_len;
     return -1;
 }

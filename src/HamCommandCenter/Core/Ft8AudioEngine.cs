@@ -154,10 +154,10 @@ public sealed partial class Ft8AudioEngine : IDisposable
     private DateTimeOffset _pendingStart;
     private Ft8PeriodKind _pendingPeriod;
     /// <summary>
-    /// Last period announced through SlotBeginning; LeadNextSlot can set it early, so the boundary
-    /// does not announce the same period twice.
+    /// Start of the last slot announced through SlotBeginning; LeadNextSlot can set it early, so
+    /// the boundary does not announce the same slot twice.
     /// </summary>
-    private Ft8PeriodKind? _begunPeriod;
+    private DateTimeOffset? _begunSlot;
 
     /// <summary>The operating mode's slot: FT8 is 15.0 s, FT4 7.5 s. Set by SetSlotProfile.</summary>
     private int _slotMs = 15000;
@@ -374,7 +374,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
 
                 // A release that didn't stick: cut it again at every slot boundary.
                 if (PttReleasePending()) ForcePttOff();
-                BeginSlot(period);
+                BeginSlot(period, start);
 
                 var transmitting = false;
                 var txAt = 0;
@@ -576,13 +576,13 @@ public sealed partial class Ft8AudioEngine : IDisposable
             : DigiEngineHost.Lean() ? EarlyDecodeOffsetsLean : EarlyDecodeOffsetsSeconds;
     }
 
-    private void BeginSlot(Ft8PeriodKind period)
+    private void BeginSlot(Ft8PeriodKind period, DateTimeOffset slotStart)
     {
-        // The same period on successive slots is not announced twice.
-        if (_begunPeriod == period) return;
+        // A slot that LeadNextSlot already announced is not announced twice.
+        if (_begunSlot == slotStart) return;
         try { SlotBeginning?.Invoke(period); }
         catch { }
-        _begunPeriod = period;
+        _begunSlot = slotStart;
     }
 
     private void LeadNextSlot(Ft8PeriodKind period, DateTimeOffset start, DateTimeOffset utc, int slotMs)
@@ -597,11 +597,11 @@ public sealed partial class Ft8AudioEngine : IDisposable
         // once inside the lead window.
         var leadStart = nextStart - TxPttLead - TimeSpan.FromMilliseconds(100);
         if (utc >= leadStart
-            && _begunPeriod != next)
-            BeginSlot(next);
+            && _begunSlot != nextStart)
+            BeginSlot(next, nextStart);
         // Keying happens only after the announcement, so listeners learn the period before PTT
         // rises.
-        if (_pttHeld || _begunPeriod != next) return;
+        if (_pttHeld || _begunSlot != nextStart) return;
         if (utc < nextStart - TxPttLead || utc >= nextStart) return;
         KeyPtt(this._clock.UtcNow);
     }

@@ -207,10 +207,10 @@ public sealed class SuperFoxKeyRing : ISuperFoxVerifier
     public SuperFoxVerifyResult Verify(SuperFoxSignature frame)
     {
         string call = (frame.FoxCall ?? "").Trim().ToUpperInvariant();
-        // A stored key is only required to be present; the native check is not given the key.
-        if (!_keys.TryGetValue(call, out byte[]? _))
+        // The native check verifies the signature under this Fox's stored key.
+        if (!_keys.TryGetValue(call, out byte[]? key))
             return new SuperFoxVerifyResult(SuperFoxTrust.NoKey, call, "no public key");
-        if (Ft8LibNative.WrapperLoaded && TryNative(frame, call, out SuperFoxVerifyResult nativeVerify))
+        if (Ft8LibNative.WrapperLoaded && TryNative(frame, call, key, out SuperFoxVerifyResult nativeVerify))
             return nativeVerify;
         // Без нативного верификатора подпись не проверяется.
         if (frame.Payload.Length == 0 || frame.Signature.Length == 0)
@@ -219,7 +219,7 @@ public sealed class SuperFoxKeyRing : ISuperFoxVerifier
         return new SuperFoxVerifyResult(SuperFoxTrust.Unknown, call, "sha256-not-superfox");
     }
 
-    static bool TryNative(SuperFoxSignature frame, string call, out SuperFoxVerifyResult result)
+    static bool TryNative(SuperFoxSignature frame, string call, byte[] key, out SuperFoxVerifyResult result)
     {
         result = default;
         try
@@ -234,9 +234,10 @@ public sealed class SuperFoxKeyRing : ISuperFoxVerifier
             {
                 fixed (byte* p = payload)
                 fixed (byte* s = sig)
+                fixed (byte* k = key)
                 fixed (byte* o = foxOut)
                 {
-                    int r = HccFt8Native.SuperFoxVerify(p, payload.Length, s, sig.Length, o, foxOut.Length);
+                    int r = HccFt8Native.SuperFoxVerify(p, payload.Length, s, sig.Length, k, key.Length, o, foxOut.Length);
                     if (r < 0)
                         return false;
                     string verifiedFox = System.Text.Encoding.ASCII.GetString(foxOut)

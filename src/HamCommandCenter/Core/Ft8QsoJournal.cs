@@ -40,8 +40,9 @@ public sealed class Ft8QsoJournal : IFt8QsoTrace, IDisposable
             + " " + (kind ?? "").Trim() + " " + (detail ?? "").Trim();
         if (_synchronous) { Append(line); return; }
         // Bounded blocking collection never grows without limit; Dispose releases
-        // the drain thread instead of stranding it forever on an empty queue.
-        _lines.TryAdd(line);
+        // the drain thread instead of stranding it forever on an empty queue. A Dispose that
+        // completes the queue after the check above drops the line.
+        try { _lines.TryAdd(line); } catch (InvalidOperationException) { }
     }
 
     public void Dispose()

@@ -495,7 +495,7 @@ namespace HamCommandCenter.Core
                 var tx = Ft8Console.NextTxAfter(msg, _opt.MyCall, _opt.SkipTx1);
                 ArmWorkLocked(dx, SnrOf(tick), grid, Ft8Console.LooksCq(msg), tx, "reply");
                 if (Ft8Console.LooksReport(extra)) _rptRcvd = Ft8Console.FormatSnr(Ft8Console.ParseReportSnr(extra));
-                if (_opt.OpMode == Ft8OpMode.Hound || _opt.OpMode == Ft8OpMode.SuperHound) _foxHeard = true;
+                if (_opt.OpMode == Ft8OpMode.Hound) _foxHeard = true;
                 if (Ft8Expedition.IsHoundRole(_opt.OpMode) || Ft8Expedition.IsFoxRole(_opt.OpMode))
                     ApplyWorkRoleLocked();                   // Hound roles: odd period; Fox roles: even
                 else LockOpposite(Ft8SlotClock.PeriodOfTimeMs(tick.TimeMs, _opt.SlotMs));

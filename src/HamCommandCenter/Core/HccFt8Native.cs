@@ -56,10 +56,10 @@ internal static unsafe class HccFt8Native
     internal static extern int DecodePcm(short* pcm, int samples, int sampleRate, HccFt8Hit* hits,
         int maxHits, int ldpcIters);
 
-    /// <summary>0 signature good, &gt;0 bad, &lt;0 native verification unavailable.</summary>
+    /// <summary>0 signature good under the given public key, &gt;0 bad, &lt;0 native verification unavailable.</summary>
     [DllImport(Lib, EntryPoint = "hcc_sf_verify", CallingConvention = CallingConvention.Cdecl)]
     internal static extern int SuperFoxVerify(byte* payload, int payloadLen, byte* signature, int signatureLen,
-        byte* foxCall, int foxCallLen);
+        byte* publicKey, int publicKeyLen, byte* foxCall, int foxCallLen);
 }
 
 /// <summary>P/Invoke wrapper of the native Q65 library hcc_q65.</summary>

@@ -237,7 +237,8 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
         {
             try
             {
-                int effective = ResolveBudgetMs(budgetMs, protocol, _budgetMs);
+                // Q65 resolves its own default by period, so it gets the budget as asked.
+                int effective = _q65.HasValue ? budgetMs : ResolveBudgetMs(budgetMs, protocol, _budgetMs);
                 return Decode(pcm12k, effective, protocol, fMin, fMax);
             }
             catch (DllNotFoundException) { return Array.Empty<Ft8NativeHit>(); }

@@ -97,7 +97,7 @@ public sealed class NativeFt8Pipeline
         mode.ApplyDecoder(_dsp, modeSpec);
         // Slot index for the native decode memory.
         _dsp.BeginSlot(capture.SlotStart.ToUnixTimeMilliseconds()
-            / Math.Max(1, Ft8SlotClock.SlotMillis(_seq.Mode)));
+            / Math.Max(1, modeSpec.SlotMillis));
         var pinned = _dsp.DecodeSlot(pcm, budgetMs ?? capture.BudgetMs);
         merged.AddRange(MergeSlot(pinned, capture.SlotStart, capture.Period, band));
         return merged;
