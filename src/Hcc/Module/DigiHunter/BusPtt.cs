@@ -31,11 +31,11 @@ public sealed class BusPtt : IFt8Ptt
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;
         ThreadPool.QueueUserWorkItem(_ =>
         {
+            bool want = transmit;
             try
             {
                 while (true)
                 {
-                    bool want;
                     lock (_gate) want = _want;
                     // This blocks a pool thread, not the caller's thread, until the arbiter
                     // answers. Each key request asks for a 30 s lease.
@@ -55,6 +55,10 @@ public sealed class BusPtt : IFt8Ptt
                 // thread.
                 try { _detail?.Invoke(ex.GetType().Name + " " + ex.Message); } catch { }
                 Report(_faultText);
+                // A newer wish that arrived during the failed call is sent by a fresh worker.
+                bool latest;
+                lock (_gate) latest = _want;
+                if (latest != want) Set(latest);
             }
         });
     }

@@ -396,7 +396,7 @@ public static class DigiAlerts
         if (cfg.ShowB4 && workedBefore) Add(kinds, details, B4, "B4");
 
         bool needed = queueNeeded;
-        bool wanted = cfg.WantedCalls.Contains(call6);
+        bool wanted = cfg.WantedCalls.Contains(call6) || cfg.WantedCalls.Contains(row);
         // An answer to you, or a message addressed to you, is never
         // hidden.
         bool answering = kinds.Contains(You) || AddressedTo(text, me);

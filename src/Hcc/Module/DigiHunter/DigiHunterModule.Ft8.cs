@@ -42,11 +42,14 @@ public sealed partial class DigiHunterModule
         return ModuleReply.Done("REC " + periods + " periods");
     }
 
-    private void StopRec(string why)
+    private void StopRec(string why, Ft8PeriodRecorder only = null)
     {
         lock (_gate)
         {
             var rec = _rec;
+            // A stop for a recorder that has since been replaced leaves the new one running.
+            if (only is not null && !ReferenceEquals(rec, only))
+                return;
             _rec = null;
             // The note survives the stop so the operator sees where the files went and why.
             if (rec is not null)
@@ -72,7 +75,7 @@ public sealed partial class DigiHunterModule
             !string.Equals(rec.Mode, capture.Mode, StringComparison.OrdinalIgnoreCase))
         {
             // A recording holds one band and one mode.
-            StopRec("the band or the mode changed");
+            StopRec("the band or the mode changed", rec);
             St.Changed();
             return;
         }
@@ -89,7 +92,7 @@ public sealed partial class DigiHunterModule
             rows, LowHz(), HighHz());
 
         if (rec.Full)
-            StopRec("done");
+            StopRec("done", rec);
 
         St.Changed();
     }
@@ -170,14 +173,16 @@ public sealed partial class DigiHunterModule
 
         // Created outside the try so the catch can dispose it if the host fails to build.
         var io = new BusAudioIo(t.Radio.Audio, Id);
+        Ft8QsoJournal journal = null;
+        NativeFt8Host host = null;
         try
         {
             var options = Options();
-            var journal = new Ft8QsoJournal(
+            journal = new Ft8QsoJournal(
                 Path.Combine(t.Info.DataRoot, "log", ModuleId),
                 false);
 
-            var host = new NativeFt8Host(options, _decodes, io,
+            host = new NativeFt8Host(options, _decodes, io,
                 new BusPtt(t.Radio.Ptt, Id, error =>
                 {
                     // A PTT failure is both journaled and shown; the detail callback is journaled
@@ -227,7 +232,9 @@ public sealed partial class DigiHunterModule
         }
         catch (Exception ex)
         {
+            try { host?.Dispose(); } catch { }
             io.Dispose();
+            journal?.Dispose();
             NoteFault("engine-fail", ex);
             Say(t.T("ft8.engineFault", "FT8/FT4 could not start; the detail is in the FT8 log"));
         }

@@ -80,13 +80,15 @@ public sealed partial class DigiHunterModule
                 if (age > 60_000)
                     continue;
                 var c = (r.DxCall ?? "").Trim().ToUpperInvariant();
-                if (c.Length < 3 || !seen.Add(c))
+                if (c.Length < 3 || seen.Contains(c))
                     continue;
                 if (Ft8Console.IsOwnTransmit(r.Message, me))
                     continue;
 
                 if (t.Geo.Center(r.Grid) is not { } point)
                     continue;
+                // Only a row that is placed marks its call, so an older placeable row can still win.
+                seen.Add(c);
 
                 pts.Add(new MapPoint
                 {
