@@ -2,8 +2,8 @@ namespace HamCommandCenter.Core;
 
 public static class Ft8DecodePriority
 {
-    /// <summary>DH-16: keep a pending full decode when an early image of the same
-    /// or a later slot arrives. DH-13: never accept an early image of our own TX slot.</summary>
+    /// <summary>Keep a pending full decode when an early image of the same
+    /// or a later slot arrives. Never accept an early image of our own TX slot.</summary>
     public static bool Accept(bool hasPending, bool pendingFull, DateTimeOffset pendingStart,
         bool incomingEarly, DateTimeOffset incomingStart, bool incomingIsOurTx)
     {

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace HamCommandCenter.Core;
 
-/// <summary>Append-only FT8 operating trace for RF lab analysis (DH-07).</summary>
+/// <summary>Append-only FT8 operating trace for RF lab analysis.</summary>
 public sealed class Ft8QsoJournal : IFt8QsoTrace, IDisposable
 {
     private const long RotateBytes = 2_000_000;

@@ -34,13 +34,13 @@ public interface IFt8Dsp
 
     void SetProtocol(FtxProtocol protocol) { }
 
-    /// <summary>P64.M3: arm or clear Q65 EME decode. <c>null</c> = FT8/FT4.</summary>
+    /// <summary>Arm or clear Q65 EME decode. <c>null</c> = FT8/FT4.</summary>
     void SetQ65(Q65Mode? mode) { }
 
     /// <summary>Q65 receive frequency, tolerance and maximum drift.</summary>
     void SetQ65Decode(int rxHz, int fTolHz, int maxDriftHz) { }
 
-    /// <summary>P57.L3.2: enable repeated-slot averaging for Q65.</summary>
+    /// <summary>Enable repeated-slot averaging for Q65.</summary>
     void SetQ65Average(bool on) { }
     void ClearQ65Average() { }
 
@@ -94,9 +94,9 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
     public FtxProtocol Protocol { get; private set; } = FtxProtocol.Ft8;  // FT8 or FT4
     public float FMin { get; private set; } = 50f;                        // decode audio window
     public float FMax { get; private set; } = 3100f;
-    // P64.M3: Q65 EME decode.
+    // Q65 EME decode.
     private Q65Mode? _q65;
-    private bool _q65AvgOn;          // P57.L3.2 repeated-slot accumulator
+    private bool _q65AvgOn;          // repeated-slot accumulator
     private IntPtr _q65Avg;
     private int _q65RxHz;
     private int _q65FtolHz;
@@ -255,7 +255,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
     private unsafe IReadOnlyList<Ft8NativeHit> Decode(ReadOnlySpan<short> pcm12k,
         int budgetMs, FtxProtocol protocol, float fMin, float fMax)
     {
-        // P64.M3: Q65 EME takes the structurally different path.
+        // Q65 EME takes the structurally different path.
         if (_q65.HasValue) return DecodeQ65(pcm12k, budgetMs, _q65.Value, fMin, fMax);
 
         var hits = new HccFt8Hit[DefaultHitCap];
@@ -346,7 +346,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
         }
     }
 
-    /// <summary>P64.M3: the Q65 path. The caller holds <see cref="_nativeGate"/>
+    /// <summary>The Q65 path. The caller holds <see cref="_nativeGate"/>
     /// around this call. Hits are mapped into the same <see cref="Ft8NativeHit"/>.</summary>
     private unsafe IReadOnlyList<Ft8NativeHit> DecodeQ65(ReadOnlySpan<short> pcm12k,
         int budgetMs, Q65Mode mode, float fMin, float fMax)

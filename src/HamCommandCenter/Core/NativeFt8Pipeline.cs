@@ -3,7 +3,7 @@ using System.Linq;
 namespace HamCommandCenter.Core;
 
 /// <summary>
-/// M34: GUI bridge. The caller still owns 15 s slot timing; this pipeline owns
+/// GUI bridge. The caller still owns 15 s slot timing; this pipeline owns
 /// decode mapping, activity table and auto-seq state.
 /// </summary>
 public sealed class NativeFt8Pipeline
@@ -48,7 +48,7 @@ public sealed class NativeFt8Pipeline
         lock (_gate) _table?.Clear();
     }
 
-    /// <summary>P37 DH-01: record observed band and drop native decode memory on a
+    /// <summary>Record observed band and drop native decode memory on a
     /// real band change.</summary>
     public void SetBand(string band)
     {
@@ -60,7 +60,7 @@ public sealed class NativeFt8Pipeline
         if (changed) _dsp.ClearMemory();
     }
 
-    /// <summary>P37 DH-01: record observed dial and drop memory on retune (more than 5 Hz).</summary>
+    /// <summary>Record observed dial and drop memory on retune (more than 5 Hz).</summary>
     public void SetDial(long hz)
     {
         if (hz <= 0) return;
@@ -170,7 +170,7 @@ public sealed class NativeFt8Pipeline
                     JtdxBandActivity.Apply(_table, tick);
             merged.Add(tick);
 
-            // P41 M57: a verified super-fox counts its win BEFORE OnDecode.
+            // A verified super-fox counts its win BEFORE OnDecode.
             if (_seq.OpMode == Ft8OpMode.SuperHound)
             {
                 var sfPayloads = hit.Payload;
