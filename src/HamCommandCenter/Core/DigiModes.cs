@@ -69,7 +69,7 @@ public sealed class Q65DigiMode : IDigiMode
     public DigiModeSpec Parse(string text)
     {
         var q = Q65Mode.Parse(text);
-        int samples = q.PeriodSeconds * 12000;
+        int samples = q.PeriodSeconds * Ft8Frames.SampleRate;
         return new DigiModeSpec
         {
             Name = q.Name, SlotMillis = q.PeriodSeconds * 1000, SlotSamples = samples,

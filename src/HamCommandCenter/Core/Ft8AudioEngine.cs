@@ -466,7 +466,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
 
                     // Early decode passes at the mode's offsets into the slot.
                     if ((isFt8 || isFt4) && nextEarly < early.Length && utc >= start.AddSeconds(early[nextEarly])
-                        && filled >= (int)(12_000 * (early[nextEarly] - 0.3)))
+                        && filled >= (int)(Ft8Frames.SampleRate * (early[nextEarly] - 0.3)))
                     {
                         // A snapshot, because the slot buffer keeps filling while the decoder
                         // works.
@@ -664,7 +664,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
     private static bool WaveFinished(short[] pcm, DateTimeOffset start, DateTimeOffset utc)
     {
         var elapsed = (utc - start).TotalSeconds;
-        var waveSeconds = (double)pcm.Length / 12_000;
+        var waveSeconds = (double)pcm.Length / Ft8Frames.SampleRate;
         // With a 12.64 s wave (151680 samples), the burst ends once 12.68 s have passed since the
         // slot start.
         return elapsed >= waveSeconds + TxPttTail.TotalSeconds;
@@ -675,7 +675,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
     {
         var elapsed = (utc - start).TotalSeconds;
         if (elapsed <= 0) return 0;
-        var raw = (int)Math.Floor(elapsed * 12_000);
+        var raw = (int)Math.Floor(elapsed * Ft8Frames.SampleRate);
         if (raw < 0) raw = 0;
         // Rounded down to a 480-sample chunk: 1.03 s gives 12360, reported as 12000.
         return raw - raw % TxChunkSamples;
@@ -827,7 +827,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
         var elapsed = (utc - start).TotalSeconds;
         // A clock at or before the start never shrinks the fill.
         if (elapsed <= 0) return already;
-        var want = (int)Math.Min(slotSamples, Math.Floor(elapsed * 12_000));
+        var want = (int)Math.Min(slotSamples, Math.Floor(elapsed * Ft8Frames.SampleRate));
         return Math.Max(already, want);
     }
 
@@ -838,8 +838,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
     private int ReadDown(short[] scratch, Span<short> dest12k, CancellationToken ct)
     {
         if (dest12k.Length == 0) return 0;
-        // DecodeTailSamples equals 12000 here, so this compare tests for a 12 kHz device.
-        if (this._io.SampleRate == DecodeTailSamples)
+        if (this._io.SampleRate == Ft8Frames.SampleRate)
             return this._io.Read(dest12k, ct);
         var want = Math.Min(scratch.Length, dest12k.Length * 4);
         var got = this._io.Read(scratch.AsSpan(0, want), ct);

@@ -62,7 +62,7 @@ public static class Ft8Waveform
         short[] wave = new short[nWave];
         fixed (short* p = wave)
         {
-            int n = HccQ65Native.Synthesize(itone, mode.PeriodSeconds, mode.Letter, audioHz, 12_000, p, wave.Length);
+            int n = HccQ65Native.Synthesize(itone, mode.PeriodSeconds, mode.Letter, audioHz, Ft8Frames.SampleRate, p, wave.Length);
             if (n <= 0) return null;
             // The encoder may write fewer samples than allocated; the array is cut to what was
             // produced.
@@ -92,7 +92,7 @@ public static class Ft8Waveform
             short[] wave = new short[60480];
             fixed (short* p = wave)
             {
-                int n = HccFt8Native.SynthesizeFt4(itone4, audioHz, 12_000, p, wave.Length);
+                int n = HccFt8Native.SynthesizeFt4(itone4, audioHz, Ft8Frames.SampleRate, p, wave.Length);
                 if (n <= 0) return null;
                 if (n < wave.Length) Array.Resize(ref wave, n);
                 return wave;
@@ -107,7 +107,7 @@ public static class Ft8Waveform
             short[] wave = new short[151680];
             fixed (short* p = wave)
             {
-                int n = HccFt8Native.Synthesize(itone, audioHz, 12_000, p, wave.Length);
+                int n = HccFt8Native.Synthesize(itone, audioHz, Ft8Frames.SampleRate, p, wave.Length);
                 if (n <= 0) return null;
                 if (n < wave.Length) Array.Resize(ref wave, n);
                 return wave;
@@ -137,7 +137,7 @@ public static class Ft8Waveform
             double f = audioHz + (tone * spacing);
             // Phase accumulates across samples so tone changes stay continuous, without jumps at
             // symbol edges.
-            phase += 2 * Math.PI * f / 12_000.0;
+            phase += 2 * Math.PI * f / Ft8Frames.SampleRate;
             wave[i] = (short)(Math.Sin(phase) * 28_000);
         }
 

@@ -270,7 +270,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                 // FT4 goes straight to DecodeFtx; a DLL without it cannot decode FT4.
                 try
                 {
-                    n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, DefaultBudgetMs,
+                    n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                         (int)protocol, fMin, fMax, outHits, hits.Length,
                         DefaultLdpcIters, budgetMs);
                     // Cleared again on success so a newer DLL loaded later removes the notice.
@@ -291,7 +291,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                     // is passed.
                     var live = _slot >= 0 ? _memory.HintsFor(_slot) : Array.Empty<HccFt8Hint>();
                     fixed (HccFt8Hint* liveP = live)
-                        n = HccFt8Native.DecodeFtxMem(pcm, pcm12k.Length, DefaultBudgetMs,
+                        n = HccFt8Native.DecodeFtxMem(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                             (int)protocol, fMin, fMax, outHits, hits.Length,
                             DefaultLdpcIters, budgetMs, _myCall, liveP, live.Length,
                             MemoryDecoys ? 1 : 0);
@@ -305,7 +305,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                     {
                         // Fallback chain tries ever older exports; each step drops a feature
                         // (memory, then AP hints, then protocol selection, then budget).
-                        n = HccFt8Native.DecodeFtxAp(pcm, pcm12k.Length, DefaultBudgetMs,
+                        n = HccFt8Native.DecodeFtxAp(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                             (int)protocol, fMin, fMax, outHits, hits.Length,
                             DefaultLdpcIters, budgetMs, _myCall);
                     }
@@ -313,17 +313,17 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                     {
                         try
                         {
-                            n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, DefaultBudgetMs,
+                            n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                                 (int)protocol, fMin, fMax, outHits, hits.Length,
                                 DefaultLdpcIters, budgetMs);
                         }
                         catch (EntryPointNotFoundException)
                         {
                             // Very old DLL.
-                            try { n = HccFt8Native.DecodePcmBudget(pcm, pcm12k.Length, DefaultBudgetMs,
+                            try { n = HccFt8Native.DecodePcmBudget(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                                 outHits, hits.Length, DefaultLdpcIters, budgetMs); }
                             catch (EntryPointNotFoundException)
-                            { n = HccFt8Native.DecodePcm(pcm, pcm12k.Length, DefaultBudgetMs,
+                            { n = HccFt8Native.DecodePcm(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                                 outHits, hits.Length, DefaultLdpcIters); }
                         }
                     }
@@ -379,12 +379,12 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                 try
                 {
                     if (_q65AvgOn && _q65Avg != IntPtr.Zero)
-                        n = HccQ65Native.DecodePcmAvg(pcm, pcm12k.Length, DefaultBudgetMs,
+                        n = HccQ65Native.DecodePcmAvg(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                             mode.PeriodSeconds, mode.Letter, fMin, fMax,
                             ftol > 0 ? _q65RxHz : 0, ftol, _q65DriftHz, _q65Avg,
                             _myCall, _dxCall, outp, hits.Length, bud);
                     else
-                        n = HccQ65Native.DecodePcmDrift(pcm, pcm12k.Length, DefaultBudgetMs,
+                        n = HccQ65Native.DecodePcmDrift(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                             mode.PeriodSeconds, mode.Letter, fMin, fMax,
                             ftol > 0 ? _q65RxHz : 0, ftol, _q65DriftHz,
                             _myCall, _dxCall, outp, hits.Length, bud);
@@ -392,7 +392,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                 catch (EntryPointNotFoundException)
                 {
                     // Oldest Q65 export: no drift and no averaging.
-                    n = HccQ65Native.DecodePcm(pcm, pcm12k.Length, DefaultBudgetMs,
+                    n = HccQ65Native.DecodePcm(pcm, pcm12k.Length, Ft8Frames.SampleRate,
                         mode.PeriodSeconds, mode.Letter, fMin, fMax,
                         ftol > 0 ? _q65RxHz : 0, ftol,
                         _myCall, _dxCall, outp, hits.Length, bud);

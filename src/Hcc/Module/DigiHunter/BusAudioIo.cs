@@ -27,7 +27,7 @@ public sealed class BusAudioIo : IFt8AudioIo, IRxSink
 
     public BusAudioIo(IAudioBus bus, string owner) { _bus = bus; _owner = owner; }
 
-    public int SampleRate => 12000;
+    public int SampleRate => Ft8Frames.SampleRate;
 
     /// <summary>Resumen del bus para la ficha de ciclo.</summary>
     public string Hint => _bus.Diag();
