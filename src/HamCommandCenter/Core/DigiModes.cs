@@ -9,7 +9,7 @@ public sealed record DigiModeSpec
     public int SlotMillis { get; init; } = 15000;
 
     /// <summary>A whole slot at 12 kHz.</summary>
-    public int SlotSamples { get; init; } = 180000;
+    public int SlotSamples { get; init; } = Ft8Frames.SlotSamples;
 
     /// <summary>A full decode waits for at least this many samples (FT8: 12.6 s; Q65: the
     /// waveform after its 0.5 s start).</summary>
@@ -20,7 +20,7 @@ public sealed record DigiModeSpec
     public Q65Mode? Q65 { get; init; }
 
     public int ClampRxDf(int hz) => Math.Clamp(hz, 100, 4000);
-    public int ClampTxDf(int hz) => Math.Clamp(hz, 300, 2700);
+    public int ClampTxDf(int hz) => Math.Clamp(hz, Ft8ClearTone.MinHz, Ft8ClearTone.MaxHz);
 }
 
 /// <summary>Resolves a mode name to its implementation and slot profile.</summary>
@@ -44,7 +44,7 @@ public sealed class FtxDigiMode : IDigiMode
     static readonly DigiModeSpec Ft8 = new();
     static readonly DigiModeSpec Ft4 = new()
     {
-        Name = "FT4", SlotMillis = 7500, SlotSamples = 90000, DecodeMinSamples = 75600, TrPeriodSeconds = 7
+        Name = "FT4", SlotMillis = 7500, SlotSamples = Ft8Frames.Ft4SlotSamples, DecodeMinSamples = 75600, TrPeriodSeconds = 7
     };
 
     public string Family => "FTX";

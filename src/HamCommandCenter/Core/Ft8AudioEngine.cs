@@ -163,7 +163,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
     private int _slotMs = 15000;
 
     /// <summary>As _slotMs, samples at 12 kHz.</summary>
-    private int _slotSamples = 180000;
+    private int _slotSamples = Ft8Frames.SlotSamples;
 
     /// <summary>The armed operating mode's name: decode requests carry it. Set by SetSlotProfile.</summary>
     private string _mode = "FT8";
@@ -331,7 +331,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
 
     private void Run(CancellationToken ct)
     {
-        short[] slot = new short[180_000];
+        short[] slot = new short[Ft8Frames.SlotSamples];
         // Scratch holds 20 ms of device audio: 960 samples at 48 kHz, or 240 at 12 kHz.
         short[] scratch = this._io.SampleRate == 48000 ? new short[960] : new short[240];
         while (!ct.IsCancellationRequested)

@@ -15,7 +15,7 @@ public static class Ft8DecodeLimits
     {
         // Slot lengths follow the 12 kHz rate: 180000 samples is 15 s for FT8, 90000 is 7.5 s for
         // FT4.
-        int expected = Ft8SlotClock.IsFt4(protocol) ? 90000 : 180000;
+        int expected = Ft8SlotClock.IsFt4(protocol) ? Ft8Frames.Ft4SlotSamples : Ft8Frames.SlotSamples;
         if (pcm.Length == expected)
             return pcm.ToArray();
         // A new array starts zeroed, so a short slot is padded with silence on the right.

@@ -7,8 +7,8 @@ namespace HamCommandCenter.Core;
 public static class Ft8DspFactory
 {
     /// <summary>
-    /// The arguments are ignored; every call returns a decoder at 12000 Hz.
+    /// The arguments are ignored; every call returns a decoder with the default decode budget.
     /// </summary>
     public static IFt8Dsp Create(string myCall, string myGrid, bool contest = false, string? jt9Path = null)
-        => new HccFt8Dsp(12000);
+        => new HccFt8Dsp(HccFt8Dsp.DefaultBudgetMs);
 }

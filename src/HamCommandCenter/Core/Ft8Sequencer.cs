@@ -31,7 +31,7 @@ public int WatchdogMinutes { get; set; } = 6;
 
 public bool HoldTx { get; set; }
 
-public int HoundCallHz { get; set; } = 1350;
+public int HoundCallHz { get; set; } = Ft8Expedition.HoundCallHz;
 
 public int DefaultTxHz { get; set; } = 1500;
 

@@ -89,7 +89,7 @@ public static class Ft8Waveform
             if (HccFt8Native.EncodeTonesFt4(packed, itone4) != 0) return null;
 
             // 60480 samples is 5.04 s at 12 kHz.
-            short[] wave = new short[60480];
+            short[] wave = new short[Ft8Frames.Ft4WaveformSamples];
             fixed (short* p = wave)
             {
                 int n = HccFt8Native.SynthesizeFt4(itone4, audioHz, Ft8Frames.SampleRate, p, wave.Length);
@@ -104,7 +104,7 @@ public static class Ft8Waveform
 
         // 151680 = 12.64 s @ 12 kHz
         {
-            short[] wave = new short[151680];
+            short[] wave = new short[Ft8Frames.WaveformSamples];
             fixed (short* p = wave)
             {
                 int n = HccFt8Native.Synthesize(itone, audioHz, Ft8Frames.SampleRate, p, wave.Length);
@@ -118,7 +118,7 @@ public static class Ft8Waveform
     internal static short[]? SynthesizeFsk(string message, int audioHz, bool ft4 = false)
     {
         int symbols = ft4 ? 105 : 79;
-        int sps = ft4 ? 576 : 1920;
+        int sps = ft4 ? Ft8Frames.Ft4SymbolSamples : Ft8Frames.SymbolSamples;
 
         byte[] tones = new byte[symbols];
         // The tones come from the string's hash, which .NET randomizes per process, so the same

@@ -92,7 +92,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
     /// <summary>Hits in the last decode that came from memory hints.</summary>
     public int LastFromMemory { get; private set; }
     public FtxProtocol Protocol { get; private set; } = FtxProtocol.Ft8;  // FT8 or FT4
-    public float FMin { get; private set; } = 50f;                        // decode audio window
+    public float FMin { get; private set; } = Ft8DecodeLimits.DefaultLowHz;                        // decode audio window
     public float FMax { get; private set; } = 3100f;
     // Q65 EME decode.
     private Q65Mode? _q65;

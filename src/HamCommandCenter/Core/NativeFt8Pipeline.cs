@@ -29,7 +29,7 @@ public sealed class NativeFt8Pipeline
         _seq = sequencer;
         _dsp = dsp ?? new UnavailableFt8Dsp();
         // The default preview decoder gets a 12 s budget.
-        _preview = preview ?? new HccFt8Dsp(12000);
+        _preview = preview ?? new HccFt8Dsp(HccFt8Dsp.DefaultBudgetMs);
         _table = bandActivity;
     }
 

@@ -24,8 +24,8 @@ public sealed partial class DigiHunterModule
             return ModuleReply.Fail("REC: FT8/FT4 is not running");
 
         // Default 240 periods; requests outside 1..960 are refused.
-        var periods = Num(msg, "periods", out var n) ? n : 240;
-        if (periods is < 1 or > 960)
+        var periods = Num(msg, "periods", out var n) ? n : Ft8PeriodRecorder.DefaultPeriods;
+        if (periods is < 1 or > Ft8PeriodRecorder.MaxPeriods)
             return ModuleReply.Fail("REC: periods?");
 
         var rec = new Ft8PeriodRecorder(RecFolder, DateTimeOffset.UtcNow, Band(), St.Radio.Cat.FreqHz, host.Mode,
@@ -100,14 +100,14 @@ public sealed partial class DigiHunterModule
     private int LowHz()
     {
         // Default 50 Hz, held to 0..3000.
-        return Math.Clamp(Int(St.Store.Get("lowHz", ""), 50), 0, DataPassbandHz);
+        return Math.Clamp(Int(St.Store.Get("lowHz", ""), Ft8DecodeLimits.DefaultLowHz), 0, DataPassbandHz);
     }
 
     private int HighHz()
     {
         // Default 3080 Hz, held to 200..5000; a window with high at or below low can still come
         // from the store.
-        return Math.Clamp(Int(St.Store.Get("highHz", ""), 3080), 200, 5000);
+        return Math.Clamp(Int(St.Store.Get("highHz", ""), Ft8DecodeLimits.DefaultHighHz), 200, 5000);
     }
 
     private Ft8SequencerOptions Options()
@@ -127,8 +127,8 @@ public sealed partial class DigiHunterModule
             MaxRetries = 5,
             WatchdogMinutes = WatchdogMinutes(),
             OpMode = Ft8Sequencer.ParseOpMode(St.Store.Get("opMode", "")),
-            HoundCallHz = 1350,
-            DefaultTxHz = Math.Clamp(Int(St.Store.Get("txDf", "1500"), 1500), 300, 2700),
+            HoundCallHz = Ft8Expedition.HoundCallHz,
+            DefaultTxHz = Math.Clamp(Int(St.Store.Get("txDf", "1500"), 1500), Ft8ClearTone.MinHz, Ft8ClearTone.MaxHz),
             HoldTx = Flag("holdTx", false),
             CallPick = St.Store.Get("callPick", "first") == "best"
                 ? Ft8CallPick.Best

@@ -163,7 +163,7 @@ public sealed partial class DigiHunterModule
         var parity = Ft8SlotClock.PeriodOf(now, slotMs);
         var untilRollover = (int)Ft8SlotClock.UntilNextSlot(now).TotalMilliseconds;
         var txing = host.Sequencer.WouldTransmit(parity);
-        _toneTarget = Ft8ClearTone.Pick(OccupiedTxHz(), preferHz, 300, 2700);
+        _toneTarget = Ft8ClearTone.Pick(OccupiedTxHz(), preferHz, Ft8ClearTone.MinHz, Ft8ClearTone.MaxHz);
         // When this period is ours to send the pick locks within 400 ms; otherwise search until
         // 400 ms before the rollover, held to 0.8..4.5 s.
         _toneUntil = Environment.TickCount64 + (txing ? 400 : Math.Clamp(untilRollover - 400, 800, 4500));
@@ -176,7 +176,7 @@ public sealed partial class DigiHunterModule
             return;
 
         // The pick is refreshed against the latest decodes each snapshot.
-        _toneTarget = Ft8ClearTone.Pick(OccupiedTxHz(), _toneTarget, 300, 2700);
+        _toneTarget = Ft8ClearTone.Pick(OccupiedTxHz(), _toneTarget, Ft8ClearTone.MinHz, Ft8ClearTone.MaxHz);
         var slotMs = Ft8SlotClock.SlotMillis(host.Mode);
         var now = DateTimeOffset.UtcNow;
         var parity = Ft8SlotClock.PeriodOf(now, slotMs);
@@ -497,8 +497,8 @@ public sealed partial class DigiHunterModule
             rcvd = seq.ReportRcvd,
             rxDf,
             txDf = seq.TxAudioHz,
-            txMinHz = 300,
-            txMaxHz = 2700,
+            txMinHz = Ft8ClearTone.MinHz,
+            txMaxHz = Ft8ClearTone.MaxHz,
             lowHz = LowHz(),
             highHz = HighHz(),
             hold = seq.HoldTx,
