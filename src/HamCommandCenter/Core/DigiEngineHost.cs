@@ -23,7 +23,7 @@ public static class DigiEngineHost
     public static bool Lean() => Environment.ProcessorCount <= 2;
 
     /// <summary>Latitude and longitude of the grid square's centre, and the grid; nothing without one.</summary>
-    public static (double?, double?, string) Locate(string call, string grid)
+    public static (double? Lat, double? Lon, string Grid) Locate(string call, string grid)
     {
         var g = (grid ?? "").Trim().ToUpperInvariant();
         if (!Ft8Console.LooksGrid(g)) return (null, null, "");

@@ -86,7 +86,7 @@ namespace HamCommandCenter.Core
                     {
                         Call = c.call, Grid = c.grid, Snr = c.snr,
                         Age = Math.Max(0, _cycle - c.cycle),
-                        Lat = pos.Item1, Lon = pos.Item2, Pos = pos.Item3
+                        Lat = pos.Lat, Lon = pos.Lon, Pos = pos.Grid
                     };
                 }
                 return list;
@@ -260,7 +260,7 @@ namespace HamCommandCenter.Core
         {
             lock (_gate)
             {
-                var spec = DigiModes.Resolve(mode).Item2;
+                var spec = DigiModes.Resolve(mode).Spec;
                 _opt.Mode = spec.Name;
                 _opt.SlotMs = spec.SlotMillis;
                 _opt.DefaultTxHz = ClampTxAudioHz(_opt.Mode, _opt.DefaultTxHz);
@@ -268,7 +268,7 @@ namespace HamCommandCenter.Core
         }
 
         private static int ClampTxAudioHz(string mode, int hz)
-            => DigiModes.Resolve(mode).Item2.ClampTxDf(hz);
+            => DigiModes.Resolve(mode).Spec.ClampTxDf(hz);
 
         public void SetOpMode(Ft8OpMode mode)
         {
@@ -839,7 +839,7 @@ namespace HamCommandCenter.Core
             return upcoming == TxPeriodLocked();
         }
 
-        private static uint TrPeriodOf(string mode) => DigiModes.Resolve(mode).Item2.TrPeriodSeconds;
+        private static uint TrPeriodOf(string mode) => DigiModes.Resolve(mode).Spec.TrPeriodSeconds;
 
         /// <summary>Snapshot for the radio surface — same builder the engine used.</summary>
         public RadioStatus ToRadioStatus()
@@ -1240,11 +1240,11 @@ namespace HamCommandCenter.Core
             // Fox at Tx4: compound message to the DX plus the best waiting caller.
             if (Ft8Expedition.IsFoxRole(_opt.OpMode) && _txIndex == 4 && _dx.Length >= 3)
             {
-                var table = PeekBestCallerLocked();
+                var waiting = PeekBestCallerLocked();
                 // The Fox compound is used only when a different station is waiting. Otherwise
                 // plain Tx4 goes out.
-                if (table != null && !Ft8Console.SameCall(table.Value.call, _dx))
-                    return Ft8Expedition.BuildFoxCompound(_dx, table.Value.call, table.Value.snr);
+                if (waiting != null && !Ft8Console.SameCall(waiting.Value.call, _dx))
+                    return Ft8Expedition.BuildFoxCompound(_dx, waiting.Value.call, waiting.Value.snr);
             }
             // Index 0 (idle) or anything outside 1..6 yields an empty message, and
             // WouldTransmitLocked then treats the slot as silent.
@@ -1275,14 +1275,14 @@ namespace HamCommandCenter.Core
                 if (!Ft8Console.SameCall(q.call, _dx)) return q;
             }
             ExpireCallersLocked();
-            (string call, int snr, string grid, DecodeTick tick, Ft8PeriodKind heard, int cycle)? best2 = null;
+            (string call, int snr, string grid, DecodeTick tick, Ft8PeriodKind heard, int cycle)? bestCaller = null;
             foreach (var c in _callers)
             {
                 if (Ft8Console.SameCall(c.call, _dx)) continue;
-                if (best2 == null || c.snr > best2.Value.snr) best2 = c;
+                if (bestCaller == null || c.snr > bestCaller.Value.snr) bestCaller = c;
             }
-            if (best2 == null) return null;
-            return (best2.Value.call, best2.Value.snr, best2.Value.grid, best2.Value.tick, best2.Value.heard);
+            if (bestCaller == null) return null;
+            return (bestCaller.Value.call, bestCaller.Value.snr, bestCaller.Value.grid, bestCaller.Value.tick, bestCaller.Value.heard);
         }
 
         private Ft8PeriodKind TxPeriodLocked()

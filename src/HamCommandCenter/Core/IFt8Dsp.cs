@@ -74,7 +74,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
     public const int DefaultLdpcIters = 25;
     public const int DefaultBudgetMs = 12000;          // per-slot decode cap
     /// <summary>Unbounded decode budget; resolves to native budget 0 = no limit.</summary>
-    public const int PipefullBudgetMs = -1;
+    public const int UnboundedBudgetMs = -1;
     /// <summary>FT4 must not block the FT8 clock for 12 s.</summary>
     public const int Ft4DefaultBudgetMs = 2000;
     private readonly int _budgetMs;               // active per-slot decode cap
@@ -102,7 +102,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
     private int _q65FtolHz;
     private int _q65DriftHz = -1;
 
-    /// <param name="budgetMs">0 or <see cref="PipefullBudgetMs"/> = no FT8 wall ceiling.</param>
+    /// <param name="budgetMs">0 or <see cref="UnboundedBudgetMs"/> = no FT8 wall ceiling.</param>
     public HccFt8Dsp(int budgetMs = DefaultBudgetMs) => _budgetMs = Math.Max(0, budgetMs);
 
     /// <inheritdoc />

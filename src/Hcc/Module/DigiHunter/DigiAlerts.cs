@@ -313,13 +313,13 @@ public static class DigiAlerts
         // who is calling.
         if (row.Length < 3)
             row = Callsign.StripHash(HamCommandCenter.Core.Ft8Console.ExtractWorkCall(text, me));
-        string call6 = Callsign.Canonical(row);
+        string canonical = Callsign.Canonical(row);
         // With no call of at least three characters from the column or the text, the row gets the
         // shared empty result.
-        if (call6.Length < 3) return Hit.None;
+        if (canonical.Length < 3) return Hit.None;
 
         // Ignore only ever hides.
-        if (cfg.Ignore.Contains(call6) || cfg.Ignore.Contains(row))
+        if (cfg.Ignore.Contains(canonical) || cfg.Ignore.Contains(row))
             return new Hit { Hidden = true, Detail = "ignore" };
 
         band = (band ?? "").Trim();
@@ -331,7 +331,7 @@ public static class DigiAlerts
         // message text, not a locator.
         if (g4.Length < 4 || !geo.IsGrid(g4) || g4 == "RR73") g4 = "";
 
-        Lookup look = memory.Look(call6, band, mode, g4);
+        Lookup look = memory.Look(canonical, band, mode, g4);
         LogNeed need = look.Need;
         // Worked-before means worked on this band, not merely worked at all.
         bool workedBefore = need.Ready && look.WorkedBand;
@@ -354,8 +354,8 @@ public static class DigiAlerts
             HamCommandCenter.Core.Ft8Console.TryParseAnswerToMe(text, me, out _, out _))
             Add(kinds, details, You, "YOU");
 
-        if (cfg.Call && (cfg.WantedCalls.Contains(call6) || cfg.WantedCalls.Contains(row)))
-            Add(kinds, details, Call, call6);
+        if (cfg.Call && (cfg.WantedCalls.Contains(canonical) || cfg.WantedCalls.Contains(row)))
+            Add(kinds, details, Call, canonical);
 
         if (need.Ready)
         {
@@ -369,9 +369,9 @@ public static class DigiAlerts
             {
                 // The station checks reuse the DXCC-family switches, so turning off Dxcc also
                 // stops NEW CALL.
-                if (cfg.Dxcc && !look.WorkedAny) Add(kinds, details, Station, "NEW CALL " + call6);
-                else if (cfg.DxccBand && look.WorkedAny && band.Length > 0 && !look.WorkedBand) Add(kinds, details, StationBand, "BAND CALL " + call6 + " " + band);
-                else if (cfg.DxccMode && look.WorkedBand && mode.Length > 0 && !look.WorkedSlot) Add(kinds, details, StationMode, "MODE CALL " + call6 + " " + mode);
+                if (cfg.Dxcc && !look.WorkedAny) Add(kinds, details, Station, "NEW CALL " + canonical);
+                else if (cfg.DxccBand && look.WorkedAny && band.Length > 0 && !look.WorkedBand) Add(kinds, details, StationBand, "BAND CALL " + canonical + " " + band);
+                else if (cfg.DxccMode && look.WorkedBand && mode.Length > 0 && !look.WorkedSlot) Add(kinds, details, StationMode, "MODE CALL " + canonical + " " + mode);
             }
             // The marathon year is taken from the UTC clock at evaluation time.
             if (cfg.Marathon && need.NewMarathon) Add(kinds, details, Marathon, "MAR " + DateTime.UtcNow.Year + " " + entity);
@@ -396,7 +396,7 @@ public static class DigiAlerts
         if (cfg.ShowB4 && workedBefore) Add(kinds, details, B4, "B4");
 
         bool needed = queueNeeded;
-        bool wanted = cfg.WantedCalls.Contains(call6) || cfg.WantedCalls.Contains(row);
+        bool wanted = cfg.WantedCalls.Contains(canonical) || cfg.WantedCalls.Contains(row);
         // An answer to you, or a message addressed to you, is never
         // hidden.
         bool answering = kinds.Contains(You) || AddressedTo(text, me);

@@ -213,7 +213,7 @@ public sealed partial class DigiHunterModule
     ///     The median dt of the latest period's decodes, rounded to a tenth;
     ///     null with fewer than four rows.
     /// </summary>
-    internal static double? MeanDt(IEnumerable<(uint TimeMs, double Dt)> rows)
+    internal static double? MedianDt(IEnumerable<(uint TimeMs, double Dt)> rows)
     {
         var list = rows.ToList();
         if (list.Count == 0)
@@ -388,7 +388,7 @@ public sealed partial class DigiHunterModule
         var items = new List<object>(all.Length - start);
         var rxIds = new List<string>();
         var hidden = 0;
-        var decodePeriod = DigiBands.IsFt4(mode) ? "FT4" : "FT8";
+        var decodeMode = DigiBands.IsFt4(mode) ? "FT4" : "FT8";
         var alertMem = AlertMemory();
         var rxDf = host.RxDf;
 
@@ -410,7 +410,7 @@ public sealed partial class DigiHunterModule
             var toMe = !own && me.Length >= 3 && Ft8Console.TryParseAnswerToMe(message, me, out _, out _);
             var hit = own
                 ? DigiAlerts.Hit.None
-                : DigiAlerts.Evaluate(mail, alertMem, t.Geo, me, call, message, band, decodePeriod, grid);
+                : DigiAlerts.Evaluate(mail, alertMem, t.Geo, me, call, message, band, decodeMode, grid);
             // Rows the alert rules hide are counted but not sent.
             if (hit.Hidden)
             {
@@ -516,7 +516,7 @@ public sealed partial class DigiHunterModule
             watchdog = WatchdogMinutes(),
             rec = RecState(),
             halted = seq.HaltReason is "watchdog" or "swr" or "retries" ? seq.HaltReason : "",
-            dt = MeanDt(all
+            dt = MedianDt(all
                 .Where(r => !r.OffAir && !r.LowConfidence && !Ft8Console.IsOwnTransmit(r.Message, me))
                 .Select(r => (r.TimeMs, r.Dt))),
             hunt = HuntCall(),

@@ -394,8 +394,8 @@ public sealed partial class DigiHunterModule
                         return ModuleReply.Ok;
 
                     case "opmode":
-                        var op2 = Ft8Sequencer.ParseOpMode(Str(msg, "mode"));
-                        if (op2 != Ft8OpMode.Normal && DigiBands.IsFt4(host.Mode))
+                        var opMode = Ft8Sequencer.ParseOpMode(Str(msg, "mode"));
+                        if (opMode != Ft8OpMode.Normal && DigiBands.IsFt4(host.Mode))
                         {
                             // DXpedition modes run on FT8 only.
                             var back = await SetModeAsync(host, "FT8", Band()).ConfigureAwait(false);
@@ -403,9 +403,9 @@ public sealed partial class DigiHunterModule
                                 return back;
                         }
 
-                        host.SetOpMode(op2);
-                        t.Store.Set("opMode", Ft8Sequencer.WireName(op2));
-                        Say(t.T("ft8.opModeSet", "Mode {0}").Replace("{0}", Ft8Sequencer.WireName(op2), StringComparison.Ordinal));
+                        host.SetOpMode(opMode);
+                        t.Store.Set("opMode", Ft8Sequencer.WireName(opMode));
+                        Say(t.T("ft8.opModeSet", "Mode {0}").Replace("{0}", Ft8Sequencer.WireName(opMode), StringComparison.Ordinal));
                         t.Changed();
                         return ModuleReply.Ok;
 
