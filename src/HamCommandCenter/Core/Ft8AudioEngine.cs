@@ -742,14 +742,14 @@ public sealed partial class Ft8AudioEngine : IDisposable
     private void PublishPendingTail(short[] slot, int filled)
     {
         // Requires a full second of this slot, 12000 samples.
-        if (_pendingPcm == null || filled < Ft8AudioEngine.DecodeTailSamples) return;
-        var extended = new short[_pendingSamples + Ft8AudioEngine.DecodeTailSamples];
+        if (_pendingPcm == null || filled < DecodeTailSamples) return;
+        var extended = new short[_pendingSamples + DecodeTailSamples];
         Array.Copy(_pendingPcm, extended, _pendingSamples);
-        Array.Copy(slot, 0, extended, _pendingSamples, Ft8AudioEngine.DecodeTailSamples);
+        Array.Copy(slot, 0, extended, _pendingSamples, DecodeTailSamples);
         var capture = new Ft8SlotCapture
         {
             SlotStart = _pendingStart, Period = _pendingPeriod, Pcm12k = extended,
-            Samples = _pendingSamples + Ft8AudioEngine.DecodeTailSamples, Deep = true,
+            Samples = _pendingSamples + DecodeTailSamples, Deep = true,
             Mode = this._mode,
         };
         // Cleared before the event, so a handler that throws cannot cause a double publish.

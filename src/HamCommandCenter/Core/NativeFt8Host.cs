@@ -524,7 +524,6 @@ public sealed class NativeFt8Host : IDisposable
 
     private void OnDeepDecode(Ft8SlotCapture cap)
     {
-        bool queued = false;
         lock (_gate)
         {
             // The queue head and the new capture are handed to Ft8DecodePriority, which decides if
@@ -557,12 +556,6 @@ public sealed class NativeFt8Host : IDisposable
             }
 
             _decoding = true;
-            queued = true;
-        }
-
-        if (!queued)
-        {
-            return;
         }
 
         Changed?.Invoke();

@@ -173,8 +173,7 @@ public sealed class NativeFt8Pipeline
             // A verified super-fox counts its win BEFORE OnDecode.
             if (_seq.OpMode == Ft8OpMode.SuperHound)
             {
-                var sfPayloads = hit.Payload;
-                if (sfPayloads is { Length: > 0 })
+                if (hit.Payload is { Length: > 0 })
                 {
                     // Verifies against the sequencer's DX partner when it looks like a call (3+
                     // chars), else the decoded caller.

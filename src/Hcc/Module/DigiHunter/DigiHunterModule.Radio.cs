@@ -112,13 +112,12 @@ public sealed partial class DigiHunterModule
             return;
         _mapPathKey = key;
 
-        var map = t.Map;
         MapPath path = null;
         var own = t.Geo.Center(myGrid);
         if (own is { } from && Grid46(dxGrid) && t.Geo.Center(dxGrid) is { } to)
             path = new MapPath { From = from, To = to, Color = "#FFB020" };
         // A null path clears any previous link.
-        map.Path(path);
+        t.Map.Path(path);
     }
 
     private DecodeTick[] Rows()
