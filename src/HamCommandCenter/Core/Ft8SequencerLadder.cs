@@ -246,7 +246,7 @@ namespace HamCommandCenter.Core
                 if (Ft8Expedition.IsFoxRole(_opt.OpMode)) hz = Ft8Expedition.ClampFoxTxHz(hz);
                 else if (_opt.OpMode == Ft8OpMode.SuperHound ||
                          (_opt.OpMode == Ft8OpMode.Hound && (_txIndex == 0 || _txIndex == 6 || _dx.Length == 0)) &&
-                         hz <= 1000)
+                         hz <= Ft8Expedition.SplitHz)
                     hz = Ft8Expedition.ClampHoundCallHz(hz);
                 _opt.DefaultTxHz = hz;
             }
